@@ -11,7 +11,7 @@ public sealed record PluginJsonSchema(string Name, JsonElement Schema);
 public sealed record PluginFunction(
     string Name,
     string Description,
-    PluginJsonSchema InputSchema,
+    PluginJsonSchema? InputSchema,
     bool ExposeToAi,
     Func<string, CancellationToken, Task<string>> Invoke,
     bool RequiresConfirmation = false);

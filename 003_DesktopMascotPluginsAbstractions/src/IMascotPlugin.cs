@@ -27,4 +27,4 @@ public interface IPluginContext
 /// Flags combine by bit, e.g. Network|FileRead is 6, and the host rejects any bit the manifest
 /// lacks.
 /// </summary>
-[Flags] public enum PluginPermissions { None=0, ReadSystemInfo=1, Network=2, FileRead=4, FileWrite=8, ShellExecute=16, ReadMemory=32 }
+[Flags] public enum PluginPermissions { None=0, ReadSystemInfo=1, Network=2, FileRead=4, FileWrite=8, ShellExecute=16, ReadMemory=32, DesktopWrite=64 }
