@@ -40,8 +40,8 @@ public sealed class DesktopPlugin : IMascotPlugin
     /// </summary>
     static PluginFunction F(string name, string description, Func<string, bool> action)
         => new(name,description,null,false,(p,_)=>Task.FromResult(action(p).ToString().ToLowerInvariant()),false);
-    static bool Arrange(uint mode, bool vertical = false)
-        => OperatingSystem.IsWindows() && (vertical ? TileWindows(0,mode,0,0,null) : CascadeWindows(0,mode,0,0,null)) != 0;
+    static bool Arrange(uint mode, bool tile = false)
+        => OperatingSystem.IsWindows() && (tile ? TileWindows(0,mode,0,0,null) : CascadeWindows(0,mode,0,0,null)) != 0;
     static Task<string> EmptyRecycleBinAsync(string p, CancellationToken ct)
         => Task.FromResult(OperatingSystem.IsWindows() && SHEmptyRecycleBin(0, null, 0x7) == 0 ? "true" : "false");
     static bool ShowDesktop()
